@@ -1,0 +1,21 @@
+using System;
+using Jalmenex.Common.ModbusConfigurations.Converters;
+using Configurer.CommonObjects.ConfigurationClasses;
+
+namespace CommonFileConfigurationCommunication.Factories
+{
+    internal static class ModbusAttributeConverterFactory
+    {
+        internal static IModbusAttributeConverter GetConverter(ElementType type,
+            AttributeSharedRegister attributeSharedRegister, byte bitIndex = 0)
+        {
+            switch (type)
+            {
+                case ElementType.Bool:
+                    return new BooleanAttributeConverter(attributeSharedRegister, bitIndex);
+                default:
+                    throw new ArgumentOutOfRangeException("type", type, null);
+            }
+        }
+    }
+}

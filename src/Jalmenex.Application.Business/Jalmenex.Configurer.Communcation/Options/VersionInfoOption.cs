@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+using Configurer.CommonObjects.Interfaces;
+
+namespace CommonFileConfigurationCommunication.Options
+{
+    [DataContract]
+    public class VersionInfoOption : IOption
+    {
+        /// <summary>
+        /// Название опции
+        /// </summary>
+        public string Name => "VersionInfoOption";
+    }
+}
