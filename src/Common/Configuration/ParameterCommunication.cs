@@ -36,6 +36,7 @@ namespace CommonFileConfigurationCommunication.Communications
         public JalmenexParameterCommunication(JalmenexCommunication initData, JalmenexIoConverterWrapper convertor)
         {
             this.Hash = initData.HashName;
+            this.Id = initData.Id;
             this.ChannelIndex = initData.ChannelIndex;
             this._hashIdentity = ((NodeCommunication)initData).GetIdentityHashCode();
             this.Index = null;

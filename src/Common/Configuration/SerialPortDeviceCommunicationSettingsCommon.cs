@@ -2,6 +2,7 @@ namespace CommonFileConfigurationCommunication.Communications
 {
     using System.IO.Ports;
     using System.Runtime.Serialization;
+    using Configurer.CommonObjects.CommunicationClasses;
 
     [DataContract]
     public class SerialPortDeviceCommunicationSettings : IDeviceCommunicationSettings

@@ -26,7 +26,7 @@ namespace CommonFileConfigurationCommunication.Communications.JalmenexConverters
                 this._converter = new ConverterBool(this._boolVals, this.DataLength);
             }
 
-            return this._converter.Convert((bool)value);
+            return this._converter.Convert(System.Convert.ToBoolean(value));
         }
 
         public override object ConvertBack(byte[] bytes, object oldValue)

@@ -80,7 +80,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                     var firmwaresDict = new Dictionary<string, List<IFirmwareContent>>();
                     foreach (var versionDir in Directory.EnumerateDirectories(Path.Combine(Default.JalmenexFirmwareLocalConfigsPath, FirmwareCategory)))
                     {
-                        var version = versionDir.Split('\\').Last();
+                        var version = Path.GetFileName(versionDir);
 
                         var index = version.IndexOf('.');
                         var packageVersion = version.Substring(index + 1);

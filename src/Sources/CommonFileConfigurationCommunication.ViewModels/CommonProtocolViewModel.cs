@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
-using Common.Tools.Extensions;
 using CommunicationsUiControls.ViewModels;
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;

@@ -108,7 +108,7 @@ namespace CommonFileConfigurationCommunication.Communications
           Object readedData = await parameterCom.ReadData(master, slaveAddress, parameter.Value);
 
           var upResult = parameter.UpdateValueFromDevice(readedData);
-          if (upResult == ParameterUpdateResult.Error)
+          if (upResult == ParameterUpdateResult.OutOfRange)
           {
             JalmenexLogging.LogErrorMessage(type, method, parameter.Name, Resources.ReadParamsOutOfRangeError, parameterCom.ToString());
             failedOutOfRange.Add(parameter);

@@ -12,8 +12,8 @@ using FloatRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeVa
 using DecimalRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<decimal>;
 using UintRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<uint>;
 using FixPointRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<Jalmenex.CommonConfiguration.DataTypes.FixPoint>;
-using DateTimeRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<DateTime>;
-using TimeSpanRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<TimeSpan>;
+using DateTimeRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<System.DateTime>;
+using TimeSpanRangeValidator = Jalmenex.CommonConfiguration.ValueValidators.RangeValidator<System.TimeSpan>;
 using EnumLinkedValueValidator = Jalmenex.CommonConfiguration.ValueValidators.LinkedValueValidator<Configurer.CommonObjects.ValueTypes.EnumValue>;
 using StringLengthValidator = Jalmenex.CommonConfiguration.ValueValidators.StringLengthValidator;
 

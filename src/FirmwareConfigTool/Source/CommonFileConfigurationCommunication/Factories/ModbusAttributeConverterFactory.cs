@@ -11,7 +11,7 @@ namespace CommonFileConfigurationCommunication.Factories
         {
             switch (type)
             {
-                case ElementType.Bool:
+                case ElementType.CheckBox:
                     return new BooleanAttributeConverter(attributeSharedRegister, bitIndex);
                 default:
                     throw new ArgumentOutOfRangeException("type", type, null);

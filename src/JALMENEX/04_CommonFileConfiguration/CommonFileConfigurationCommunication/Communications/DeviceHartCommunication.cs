@@ -170,7 +170,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 try
                 {
                     hartMaster = new HartCommunicationLite(comCommunication.Transport);
-                    if (hartMaster.Open() != OpenResult.Success)
+                    if (hartMaster.Open() != OpenResult.Ok)
                     {
                         return DeviceOnlineStatus.Offline;
                     }
