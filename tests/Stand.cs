@@ -8,6 +8,8 @@ using Configurer.CommonObjects.DeviceInfoClasses;
 using Configurer.CommonObjects.ProjectClasses;
 using Jalmenex.CommonConfiguration;
 using Jalmenex.CommonConfiguration.Communications;
+using Jalmenex.CommonConfiguration.Communications.JalmenexDataType;
+using Jalmenex.CommonConfiguration.DataTypes;
 using Jalmenex.CommonConfiguration.NodeOptions;
 using Jalmenex.CommonConfiguration.TreeNodes;
 using OwenioNet.Types;
@@ -40,6 +42,17 @@ namespace Tests
         public static ModbusCommunication Holding(ushort register, ushort length = 2) =>
             new ModbusCommunication { Id = register, Registry = register, Length = length,
                 ModbusReadCommand = ModbusReadCommand.ReadHoldingRegisters, ModbusWriteCommand = ModbusWriteCommand.WriteMultipleHolding };
+
+        public static HartCommunication Hart(byte readCommand, byte readOffset, byte? writeCommand = null, byte? writeOffset = null) =>
+            new HartCommunication { Id = readCommand * 256 + readOffset, HartReadCommand = readCommand, HartReadParameter = readOffset,
+                HartWriteCommand = writeCommand, HartWriteParameter = writeOffset };
+
+        public static JalmenexCommunication Owen(string name, DataType type, int channel = 0, int? index = null) =>
+            new JalmenexCommunication { Id = (name + channel + index).GetHashCode(), HashName = name, ChannelIndex = channel,
+                IsIndexed = index.HasValue, Index = index ?? 0, JalmenexDataType = type };
+
+        public static Enumeration Enumeration(params string[] names) =>
+            new Enumeration { Values = names.Select((name, id) => new EnumerationValue { Id = id, Name = name }).ToList() };
 
         public static Device Build(DeviceConfiguration configuration, Configurer.CommonObjects.CommunicationClasses.IDeviceCommunicationSettings settings) =>
             DeviceFactory.CreateDevice(configuration, settings, new System.Collections.Generic.List<AdditionalStatus>(), "Sensors");
