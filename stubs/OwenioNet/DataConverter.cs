@@ -2,6 +2,7 @@
 // with their byte conversions (most significant byte first), written from the library's converter wrappers.
 using System;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using OwenioNet.DataConverter.Types;
 
@@ -24,10 +25,14 @@ namespace OwenioNet.DataConverter.Types
     }
 
     /// <summary>The raw values that mean false and true.</summary>
+    [DataContract]
     public class BoolValue
     {
-        public ushort FalseValue { get; }
-        public ushort TrueValue { get; }
+        [DataMember]
+        public ushort FalseValue { get; private set; }
+
+        [DataMember]
+        public ushort TrueValue { get; private set; }
 
         public BoolValue(ushort falseValue, ushort trueValue)
         {
