@@ -278,20 +278,13 @@ namespace Tests
         {
             Build(F(1, "PV", 0, 180));
             SetFloat(180, 0f);
-            var held = CommunicationPool.GetSerialPortConnection(_port, 115200, Parity.None, 8, StopBits.One, false);
-            try
-            {
-                await Com.UpdateParameters(_device.AllDeviceParameters);
-                Assert.Equal(150, held.Transport.ReadTimeout);
-                Settings.Default.ModbusReadWriteTimeout = "400";
-                await Com.WriteParameters(_device.AllDeviceParameters);
-                Assert.Equal(new[] { 400, 400 }, new[] { held.Transport.ReadTimeout, held.Transport.WriteTimeout });
-            }
-            finally
-            {
-                Settings.Default.ModbusReadWriteTimeout = "";
-                CommunicationPool.ReleaseConnection(held);
-            }
+            var held = CommunicationPool.GetSerialPortConnection(_port, 115200, Parity.None, 8, StopBits.One, false).Transport;
+            await Com.UpdateParameters(_device.AllDeviceParameters);
+            Assert.Equal(150, held.ReadTimeout);
+            Settings.Default.ModbusReadWriteTimeout = "400";
+            try { await Com.WriteParameters(_device.AllDeviceParameters); }
+            finally { Settings.Default.ModbusReadWriteTimeout = ""; }
+            Assert.Equal(new[] { 400, 400 }, new[] { held.ReadTimeout, held.WriteTimeout });
         }
     }
 }
