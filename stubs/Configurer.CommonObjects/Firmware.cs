@@ -34,7 +34,11 @@ namespace Configurer.CommonObjects.Firmware
 
     public static class VersionChecker
     {
-        public static bool IsCurrentVersionEqualOrHigher(Version newVersion, Version currentVersion) => currentVersion >= newVersion;
+        /// <summary>Parts a version leaves out count as 0: 1.0 is the same version as 1.0.0.</summary>
+        public static bool IsCurrentVersionEqualOrHigher(Version newVersion, Version currentVersion) => Full(currentVersion) >= Full(newVersion);
+
+        private static Version Full(Version version) =>
+            new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
 
         /// <summary>A version with at least major, minor and build, as package versions are written.</summary>
         public static Version Normalize(string version)
