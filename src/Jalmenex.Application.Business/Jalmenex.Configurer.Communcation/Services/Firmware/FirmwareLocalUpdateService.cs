@@ -83,7 +83,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                     if (_firmwareContentUpdateLocal.SelectedVersion != null && IsSelectVersion())
                     {
                         selectedDirectory = Directory.GetDirectories(Path.Combine(Settings.Default.JalmenexFirmwareFilesPath, _firmwareContentUpdateLocal.FirmwareCategory))
-                            .FirstOrDefault(dir => string.Equals(GetVersion(dir), _firmwareContentUpdateLocal.SelectedVersion, StringComparison.InvariantCultureIgnoreCase));
+                            .FirstOrDefault(dir => string.Equals(GetVersion(Path.GetFileName(dir)), _firmwareContentUpdateLocal.SelectedVersion, StringComparison.InvariantCultureIgnoreCase));
                     }
                     // грузим самую последнюю доступную версию, по названию
                     else
