@@ -38,12 +38,10 @@ namespace Configurer.CommonObjects.Services
     public class DeviceTimeInfo
     {
         public DateTime DateTime { get; }
-        public TimeZoneInfo TimeZone { get; }
 
         public DeviceTimeInfo(DateTime dateTime, TimeZoneInfo timeZone)
         {
             DateTime = dateTime;
-            TimeZone = timeZone;
         }
     }
 

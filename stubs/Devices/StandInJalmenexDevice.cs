@@ -1,6 +1,6 @@
 // Stand-in for a Jalmenex-protocol field device (the real devices are not here): answers OWEN-protocol frames on a
-// stand-in port at its network address and address length, from its parameters by name and index as raw bytes and
-// the error answers set for some names, which a test or the example sets and reads; it keeps the firmware it received.
+// stand-in port at its network address and address length, from its parameters by name and index as raw bytes, which
+// a test or the example sets and reads (a name it does not know gets an error answer); it keeps the firmware it received.
 using System.Collections.Generic;
 using System.Linq;
 using CommunicationManager;
@@ -19,9 +19,6 @@ namespace StandInDevices
 
         /// <summary>Raw value of each parameter, by name and index (null when the parameter has no index).</summary>
         public Dictionary<(string Name, ushort? Index), byte[]> Parameters { get; } = new Dictionary<(string Name, ushort? Index), byte[]>();
-
-        /// <summary>Names the device answers with an error code instead of a value.</summary>
-        public Dictionary<string, byte> ErrorAnswers { get; } = new Dictionary<string, byte>();
 
         /// <summary>The firmware image received: blocks must arrive in order, block 0 starting a new image.</summary>
         public List<byte> Firmware { get; } = new List<byte>();
@@ -66,10 +63,9 @@ namespace StandInDevices
             }
 
             var key = Parameters.Keys.FirstOrDefault(k => OwenProtocolMaster.Hash(k.Name) == hash && k.Index == index);
-            var error = ErrorAnswers.FirstOrDefault(e => OwenProtocolMaster.Hash(e.Key) == hash);
-            if (error.Key != null || key.Name == null)
+            if (key.Name == null)
             {
-                return Reply(request, OwenProtocolMaster.ErrorAnswer, new[] { error.Key != null ? error.Value : UnknownName });
+                return Reply(request, OwenProtocolMaster.ErrorAnswer, new[] { UnknownName });
             }
 
             if ((flags & OwenProtocolMaster.ReadRequest) == 0)

@@ -34,11 +34,8 @@ namespace Modbus.Device
     /// <summary>A Modbus exception answer of the slave.</summary>
     public class SlaveException : Exception
     {
-        public byte SlaveExceptionCode { get; }
-
         public SlaveException(byte code) : base($"The slave answered with exception code {code}.")
         {
-            SlaveExceptionCode = code;
         }
     }
 

@@ -67,16 +67,14 @@ namespace OwenioNet.DataConverter.Types
         }
     }
 
+    /// <summary>A measured value (its timestamp is not read).</summary>
     public class FloatTimestamp
     {
         public float Value { get; }
-        /// <summary>Hundredths of a second since the value was measured.</summary>
-        public ushort Timestamp { get; }
 
-        public FloatTimestamp(float value, ushort timestamp)
+        public FloatTimestamp(float value)
         {
             Value = value;
-            Timestamp = timestamp;
         }
     }
 
@@ -160,8 +158,7 @@ namespace OwenioNet.DataConverter.Converter
 
         public byte[] Convert(float value) => _float.Convert(value).Concat(new byte[2]).ToArray();
 
-        public FloatTimestamp ConvertBack(byte[] bytes) =>
-            new FloatTimestamp(_float.ConvertBack(bytes.Take(bytes.Length - 2).ToArray()), (ushort)Bytes.ToUnsigned(bytes.Skip(bytes.Length - 2).ToArray()));
+        public FloatTimestamp ConvertBack(byte[] bytes) => new FloatTimestamp(_float.ConvertBack(bytes.Take(bytes.Length - 2).ToArray()));
     }
 
     public class ConverterI
