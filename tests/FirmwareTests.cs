@@ -40,7 +40,10 @@ namespace Tests
                 var service = Service<IFirmwareUpdateService>(device, "IFirmwareUpdateService");
                 var content = service.ContentFirmwareUpdate;
 
-                content.SelectFirmwareToUpdate(await Service<IFirmwareAutoUpdateService>(device, "IFirmwareAutoUpdateService").GetDeviceInfo(device));
+                using (File.OpenRead(Path.Combine(Default.JalmenexFirmwareLocalConfigsPath, "TRM", "TRM.1.0.0", "trm.json")))
+                {
+                    content.SelectFirmwareToUpdate(await Service<IFirmwareAutoUpdateService>(device, "IFirmwareAutoUpdateService").GetDeviceInfo(device));
+                }
 
                 Assert.Equal(new[] { "1.0.0", "1.1.0" }, content.FirmwaresDict.Keys.OrderBy(key => key));
                 Assert.Equal(new[] { "boot 1.1", "main 1.1" }, content.FirmwaresDict["1.1.0"].Select(firmware => firmware.Title).OrderBy(title => title));
@@ -66,20 +69,30 @@ namespace Tests
             {
                 var port = Stand.NewPort();
                 var bare = Service<IFirmwareUpdateService>(Trm(port), "IFirmwareUpdateService").ContentFirmwareUpdate;
-                Assert.Throws<ArgumentNullException>(() => bare.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.0", "TRM")));
+                bare.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.0", "TRM"));
+                Assert.Null(bare.SelectedFirmware);
                 Assert.Throws<DirectoryNotFoundException>(() => bare.PackagesDict);
 
-                folders.Install("1.1.0", Fw("main 1.1", true));
-                folders.Install("1.2.0", Fw("main 1.2", true));
+                foreach (var version in new[] { "1.9.0", "2.0.0", "11.9.0" })
+                {
+                    folders.Install(version, Fw("main", true));
+                }
+
                 var service = Service<IFirmwareUpdateService>(Trm(port), "IFirmwareUpdateService");
+                service.ContentFirmwareUpdate.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.9", "TRM"));
                 service.ContentFirmwareUpdate.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.0", "TRM"));
-                Assert.Equal("main 1.2", service.ContentFirmwareUpdate.SelectedFirmware.Title);
                 await Assert.ThrowsAsync<IOException>(() => service.UpdateFirmware());
 
                 var standIn = new StandInJalmenexDevice(16, AddressLengthType.Bits8);
                 StandInPorts.Attach(port, standIn);
                 Assert.True(await service.UpdateFirmware());
-                Assert.Equal(File.ReadAllBytes(folders.FirmwareFile("1.2.0", "main 1.2")), standIn.Firmware);
+                Assert.Equal(File.ReadAllBytes(folders.FirmwareFile("11.9.0", "main")), standIn.Firmware);
+
+                service.ContentFirmwareUpdate.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.9", "TRM"));
+                Directory.Delete(Path.GetDirectoryName(folders.FirmwareFile("1.9.0", "main")), true);
+                standIn.Firmware.Clear();
+                Assert.True(await service.UpdateFirmware());
+                Assert.Equal(File.ReadAllBytes(folders.FirmwareFile("11.9.0", "main")), standIn.Firmware);
                 StandInPorts.Detach(port);
             }
         }
@@ -92,7 +105,8 @@ namespace Tests
                 folders.Pack(FirmwarePackageRepositoryFactory.FeedSource, "TRM", "1.1.0", "TRM");
                 folders.Pack(FirmwarePackageRepositoryFactory.FeedSource, "MB", "2.0.0", "Sensors");
                 folders.Install("1.0.0", Fw("main 1.0", true));
-                folders.Install("1.1.0", Fw("main 1.1", true));
+                folders.Install("1.9.0", Fw("main 1.9", true));
+                folders.Install("1.10.0", Fw("main 1.10", true));
                 var device = Trm(Stand.NewPort());
                 var check = Service<IFirmwareAutoUpdateService>(device, "IFirmwareAutoUpdateService");
 
@@ -101,8 +115,8 @@ namespace Tests
                 var download = await check.GetPackageToDownload("trm", info.Version);
                 Assert.Equal("TRM 1.1.0", $"{download.Id} {download.Version}");
                 var update = Assert.IsType<LocalPackage>(await check.GetPackageToUpdate(device));
-                Assert.Equal("1.1.0", update.Version.ToString());
-                Assert.Equal(folders.FirmwareFile("1.1.0", "main 1.1"), update.PackagePath);
+                Assert.Equal("1.10.0", update.Version.ToString());
+                Assert.Equal(folders.FirmwareFile("1.10.0", "main 1.10"), update.PackagePath);
             }
         }
 
@@ -119,6 +133,9 @@ namespace Tests
                 Assert.Null(await check.GetPackageToUpdate(device));
                 folders.Install("1.0.0", Fw("main 1.0", true));
                 Assert.Null(await check.GetPackageToUpdate(device));
+                folders.Install("1.1.0", Fw("main 1.1", true));
+                var nameless = Stand.Build(Stand.Config("Jalmenex"), Stand.Jalmenex("16", Stand.NewPort()));
+                Assert.Null(await check.GetPackageToUpdate(nameless));
 
                 folders.Pack(FirmwarePackageRepositoryFactory.FeedSource, "TRM", "1.0.0", "TRM");
                 Assert.Null(await check.GetPackageToDownload("TRM", "1.0"));

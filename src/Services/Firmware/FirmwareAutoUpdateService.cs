@@ -79,7 +79,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                 .FirstOrDefault(dir => dir.IndexOf(deviceCategoryInfoData.Category,
                     StringComparison.InvariantCultureIgnoreCase) >= 0);
 
-            if (!string.IsNullOrEmpty(deviceFirmwareDirSource) && !string.IsNullOrEmpty(deviceConfigDirSource))
+            if (!string.IsNullOrEmpty(deviceCategoryInfoData.Category) && !string.IsNullOrEmpty(deviceFirmwareDirSource) && !string.IsNullOrEmpty(deviceConfigDirSource))
             {
                 if (!Directory.EnumerateDirectories(deviceFirmwareDirSource).Any() ||
                     !Directory.EnumerateDirectories(deviceConfigDirSource).Any())
@@ -87,11 +87,11 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                     return null;
                 }
                 string firmwareDir = Directory.GetDirectories(deviceFirmwareDirSource)
-                    .OrderBy(dir => dir)
+                    .OrderBy(dir => SemanticVersion.Parse(FirmwareLocalUpdateService.GetVersion(Path.GetFileName(dir))))
                     .Last();
 
                 string deviceConfigDirectory = Directory.GetDirectories(deviceConfigDirSource)
-                    .OrderBy(dir => dir)
+                    .OrderBy(dir => SemanticVersion.Parse(FirmwareLocalUpdateService.GetVersion(Path.GetFileName(dir))))
                     .Last();
 
                 string packageLocalFirmware =

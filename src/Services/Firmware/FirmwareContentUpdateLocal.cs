@@ -47,7 +47,8 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
             }
             else
             {
-                SelectedFirmware = FirmwaresDict[FirmwaresDict.Keys.Max()].FirstOrDefault(e => e.IsChecked == true);
+                SelectedVersion = FirmwaresDict.Keys.OrderBy(SemanticVersion.Parse).LastOrDefault();
+                SelectedFirmware = SelectedVersion == null ? null : FirmwaresDict[SelectedVersion].FirstOrDefault(e => e.IsChecked == true);
             }
         }
 
@@ -91,7 +92,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
 
                         if (File.Exists(Path.Combine(versionDir, _firmwareInfoFileName)))
                         {
-                            using (var fileStream = new FileStream(Path.Combine(versionDir, _firmwareInfoFileName), FileMode.Open))
+                            using (var fileStream = new FileStream(Path.Combine(versionDir, _firmwareInfoFileName), FileMode.Open, FileAccess.Read))
                             {
                                 var firmwareObjects = (List<IFirmwareContent>)ser.ReadObject(fileStream);
                                 firmwaresDict.Add(packageVersion, firmwareObjects);

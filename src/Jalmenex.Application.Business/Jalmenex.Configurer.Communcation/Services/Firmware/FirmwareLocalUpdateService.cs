@@ -63,7 +63,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
         private bool IsSelectVersion()
         {
             return Directory.GetDirectories(Path.Combine(Settings.Default.JalmenexFirmwareFilesPath, _firmwareContentUpdateLocal.FirmwareCategory))
-                .Any(dir => dir.Contains(_firmwareContentUpdateLocal.SelectedVersion));
+                .Any(dir => string.Equals(GetVersion(Path.GetFileName(dir)), _firmwareContentUpdateLocal.SelectedVersion, StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>Обновить прошивку</summary>
@@ -85,11 +85,11 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                         selectedDirectory = Directory.GetDirectories(Path.Combine(Settings.Default.JalmenexFirmwareFilesPath, _firmwareContentUpdateLocal.FirmwareCategory))
                             .FirstOrDefault(dir => string.Equals(GetVersion(Path.GetFileName(dir)), _firmwareContentUpdateLocal.SelectedVersion, StringComparison.InvariantCultureIgnoreCase));
                     }
-                    // грузим самую последнюю доступную версию, по названию
+                    // грузим самую последнюю доступную версию, по номеру версии в названии
                     else
                     {
                         selectedDirectory = Directory.GetDirectories(Path.Combine(Settings.Default.JalmenexFirmwareFilesPath, _firmwareContentUpdateLocal.FirmwareCategory))
-                            .OrderBy(dir => dir)
+                            .OrderBy(dir => NuGet.SemanticVersion.Parse(GetVersion(Path.GetFileName(dir))))
                             .Last();
                     }
 
