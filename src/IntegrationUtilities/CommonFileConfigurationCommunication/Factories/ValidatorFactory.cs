@@ -128,6 +128,10 @@ namespace CommonFileConfigurationCommunication.Factories
         static private IValidator CreateEnumValidator(int? length, object defaultValue)
         {
             EnumValue enumValue = defaultValue as EnumValue;
+            if (enumValue == null)
+            {
+                return null;
+            }
             return new EnumValidator(GetMinValue(enumValue?.ElementPossibleValues), GetMaxValue(enumValue?.ElementPossibleValues)) ;
         }
 
