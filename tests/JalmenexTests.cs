@@ -221,7 +221,7 @@ namespace Tests
             var broken = await communication.WriteParameters(Ps(device, "PV", "Far"));
 
             Assert.Equal(ReadWriteStatus.PartialWrite, partial.Status);
-            Assert.Equal(Message(Resources.WriteParamsTimeoutError), partial.Message);
+            Assert.Equal(Message(Resources.WriteUnknownError), partial.Message);
             Assert.Equal(F(3f), owen.Parameters[("PV", null)]);
             Assert.Equal(ReadWriteStatus.Failure, failure.Status);
             Assert.Equal(new[] { "Bad", "Far" }, failure.FailedParameters.Select(p => p.Name));

@@ -94,7 +94,7 @@ namespace CommonFileConfigurationCommunication.Communications
         {
             unchecked
             {
-                return ((this.Hash != null ? this.Hash.GetHashCode() : 0) * 397) ^ (this.Id != null ? this.Id.GetHashCode() : 0);
+                return this.Id != null ? this.Id.GetHashCode() : 0;
             }
         }
     }

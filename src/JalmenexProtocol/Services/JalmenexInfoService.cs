@@ -35,10 +35,16 @@ namespace CommonFileConfigurationCommunication.Services.JalmenexProtocol
 
                 var parameterCommunication = (JalmenexParameterCommunication)parameter.CommunicationParameters;
 
-                var data = await _loader.ReadData(parameterCommunication.Hash, parameterCommunication.ChannelIndex,
-                    parameterCommunication.Index);
+                try
+                {
+                    var data = await _loader.ReadData(parameterCommunication.Hash, parameterCommunication.ChannelIndex,
+                        parameterCommunication.Index);
 
-                value = parameterCommunication.Converter.ConvertBack(data, parameter.Value).ToString();
+                    value = parameterCommunication.Converter.ConvertBack(data, parameter.Value).ToString();
+                }
+                catch (Exception)
+                {
+                }
 
                 mainInfo.Add(new Tuple<string, string, string>(parameter.Name, value, null));
             }

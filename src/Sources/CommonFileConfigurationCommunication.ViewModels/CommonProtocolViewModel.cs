@@ -251,7 +251,7 @@ namespace CommonFileConfigurationCommunication.ViewModels
         {
             var selectedConfigurationVersion = (string)sender;
             var selectedConfigurationName = GetDisplayedConfigurationName(_selectedConfiguration.Name);
-            var selectedConfiguration = DeviceConfigs.FirstOrDefault(conf => conf.Name.Contains(selectedConfigurationName) && conf.Version.Contains(selectedConfigurationVersion));
+            var selectedConfiguration = DeviceConfigs.FirstOrDefault(conf => conf.Name.Contains(selectedConfigurationName) && conf.Version == selectedConfigurationVersion);
             if (selectedConfiguration != null)
             {
                 SelectedConfigurationToAdd = selectedConfiguration;

@@ -85,6 +85,7 @@ namespace CommonFileConfigurationCommunication.ViewModels
         /// <param name="isAddressCropped">Слеует ли обробатывать обрезанные адреса устройств</param>
         public void SetAddressLength(int addressLength, bool isAddressCropped = false)
         {
+            MinAddress = 0;
             switch (addressLength)
             {
                 case 6:

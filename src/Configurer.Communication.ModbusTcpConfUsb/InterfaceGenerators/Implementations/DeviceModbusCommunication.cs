@@ -122,14 +122,14 @@ namespace CommonFileConfigurationCommunication.Communications
         catch (InvalidOperationException ex)
         {
           JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, parameterCom.ToString());
-          failed.AddRange(enumerableParams.Except(sucessful));
+          failed.AddRange(enumerableParams.Except(sucessful).Except(failed).Except(failedOutOfRange).ToList());
           message = string.Format(Resources.ReadParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
           break; // Прочесть через раз - смысла нет
         }
         catch (IOException ex)
         {
           JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, parameterCom.ToString());
-          failed.AddRange(enumerableParams.Except(sucessful));
+          failed.AddRange(enumerableParams.Except(sucessful).Except(failed).Except(failedOutOfRange).ToList());
           message = string.Format(Resources.ReadParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
           break; // Прочесть через раз - смысла нет
         }
@@ -193,14 +193,14 @@ namespace CommonFileConfigurationCommunication.Communications
           catch (InvalidOperationException ex)
           {
             JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, mxParameterCom.ToString());
-            failed = failed.Concat(parametersList.Except(sucessful)).ToList();
+            failed = failed.Union(parametersList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
           catch (IOException ex)
           {
             JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, mxParameterCom.ToString());
-            failed = failed.Concat(parametersList.Except(sucessful)).ToList();
+            failed = failed.Union(parametersList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
@@ -280,14 +280,14 @@ namespace CommonFileConfigurationCommunication.Communications
         catch (InvalidOperationException ex)
         {
           JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, attributeCom.ToString());
-          failed.AddRange(enumerableAttributes.Except(sucessful));
+          failed.AddRange(enumerableAttributes.Except(sucessful).Except(failed).ToList());
           message = string.Format(Resources.ReadAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
           break; // Прочесть через раз - смысла нет
         }
         catch (IOException ex)
         {
           JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, attributeCom.ToString());
-          failed.AddRange(enumerableAttributes.Except(sucessful));
+          failed.AddRange(enumerableAttributes.Except(sucessful).Except(failed).ToList());
           message = string.Format(Resources.ReadAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
           break; // Прочесть через раз - смысла нет
         }
@@ -339,14 +339,14 @@ namespace CommonFileConfigurationCommunication.Communications
           catch (InvalidOperationException ex)
           {
             JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, mxAttributeCom.ToString());
-            failed = failed.Concat(attributesList.Except(sucessful)).ToList();
+            failed = failed.Union(attributesList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
           catch (IOException ex)
           {
             JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, mxAttributeCom.ToString());
-            failed = failed.Concat(attributesList.Except(sucessful)).ToList();
+            failed = failed.Union(attributesList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }

@@ -20,7 +20,7 @@ namespace CommonFileConfigurationCommunication.Services.HartProtocol
 
         public ILoader Loader => _loader;
         
-        public string Name => "ZeroAdjustmentService";
+        public string Name => "RebootService";
 
         public RebootService(IDeviceCommunicationSettings settings)
         {

@@ -337,7 +337,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 {
                     JalmenexLogging.LogErrorException(type, nameof(UpdateJalmenexParameters),
                         parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(successful));
+                    failed.AddRange(enumerableParams.Except(successful).Except(failed).Except(failedOutOfRange).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError, BrandResources.AppTitleMessage);
                     break;
                 }
@@ -345,7 +345,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 {
                     JalmenexLogging.LogErrorException(type, nameof(UpdateJalmenexParameters),
                         parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(successful));
+                    failed.AddRange(enumerableParams.Except(successful).Except(failed).Except(failedOutOfRange).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError, BrandResources.AppTitleMessage);
                     break;
                 }
@@ -409,7 +409,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 {
                     JalmenexLogging.LogErrorException(type, nameof(ReadJalmenexParameters),
                         parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(successful));
+                    failed.AddRange(enumerableParams.Except(successful).Except(failed).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError, BrandResources.AppTitleMessage);
                     break;
                 }
@@ -417,7 +417,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 {
                     JalmenexLogging.LogErrorException(type, nameof(ReadJalmenexParameters),
                         parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(successful));
+                    failed.AddRange(enumerableParams.Except(successful).Except(failed).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError, BrandResources.AppTitleMessage);
                     break;
                 }
@@ -478,14 +478,14 @@ namespace CommonFileConfigurationCommunication.Communications
                     catch (InvalidOperationException e)
                     {
                         JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                        failed = failed.Concat(parametersList.Except(successful)).ToList();
+                        failed = failed.Union(parametersList.Except(successful)).ToList();
                         message = string.Format(Resources.WriteParamsDisconnectError, BrandResources.AppTitleMessage);
                         break;
                     }
                     catch (System.IO.IOException e)
                     {
                         JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                        failed = failed.Concat(parametersList.Except(successful)).ToList();
+                        failed = failed.Union(parametersList.Except(successful)).ToList();
                         message = string.Format(Resources.WriteParamsDisconnectError, BrandResources.AppTitleMessage);
                         break;
                     }
@@ -494,12 +494,13 @@ namespace CommonFileConfigurationCommunication.Communications
                         failed.Add(parameter);
                         message = string.Format(Resources.WriteParamsTimeoutError, BrandResources.AppTitleMessage);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
                         failed.Add(parameter);
                         if (string.IsNullOrWhiteSpace(message))
                         {
-                            message = string.Format(Resources.WriteParamsTimeoutError, BrandResources.AppTitleMessage);
+                            message = string.Format(Resources.WriteUnknownError, BrandResources.AppTitleMessage);
                         }
                     }
                 }

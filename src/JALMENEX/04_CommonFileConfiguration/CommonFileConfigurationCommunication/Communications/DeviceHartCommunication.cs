@@ -359,7 +359,7 @@ namespace CommonFileConfigurationCommunication.Communications
                     catch (InvalidOperationException e)
                     {
                         JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                        failed = failed.Concat(parameters.Except(sucessful)).ToList();
+                        failed = failed.Union(parameters.Except(sucessful)).ToList();
                         message = string.Format(Resources.WriteParamsDisconnectError,
                             BrandResources.AppTitleMessage);
                         break;
@@ -367,7 +367,7 @@ namespace CommonFileConfigurationCommunication.Communications
                     catch (System.IO.IOException e)
                     {
                         JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                        failed = failed.Concat(parameters.Except(sucessful)).ToList();
+                        failed = failed.Union(parameters.Except(sucessful)).ToList();
                         message = string.Format(Resources.WriteParamsDisconnectError,
                             BrandResources.AppTitleMessage);
                         break;
@@ -439,7 +439,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 catch (InvalidOperationException e)
                 {
                     JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(sucessful));
+                    failed.AddRange(enumerableParams.Except(sucessful).Except(failed).Except(failedOutOfRange).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError,
                         BrandResources.AppTitleMessage);
                     break;
@@ -447,7 +447,7 @@ namespace CommonFileConfigurationCommunication.Communications
                 catch (System.IO.IOException e)
                 {
                     JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
-                    failed.AddRange(enumerableParams.Except(sucessful));
+                    failed.AddRange(enumerableParams.Except(sucessful).Except(failed).Except(failedOutOfRange).ToList());
                     message = string.Format(Resources.ReadParamsDisconnectError,
                         BrandResources.AppTitleMessage);
                     break;
