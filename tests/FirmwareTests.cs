@@ -79,7 +79,6 @@ namespace Tests
                 }
 
                 var service = Service<IFirmwareUpdateService>(Trm(port), "IFirmwareUpdateService");
-                service.ContentFirmwareUpdate.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.9", "TRM"));
                 service.ContentFirmwareUpdate.SelectFirmwareToUpdate(new DeviceInfoData("TRM", "1.0", "TRM"));
                 await Assert.ThrowsAsync<IOException>(() => service.UpdateFirmware());
 
