@@ -422,8 +422,7 @@ namespace CommonFileConfigurationCommunication.Communications
             try
             {
                 var communication = (ModbusParameterCommunication)onlineParameter.CommunicationParameters;
-                var data = await communication.ReadData(master, ModbusAddress, onlineParameter.Value);
-                return data;
+                return await communication.ReadData(master, ModbusAddress, onlineParameter.Value);
             }
             catch (Exception)
             {

@@ -41,7 +41,7 @@ namespace CommonFileConfigurationCommunication.Communications.JalmenexConverters
             ulong result = 0;
             foreach (byte by in array)
             {
-                result |= (ulong)((ulong)by << pos);
+                result |= (ulong)by << pos;
                 pos += 8;
             }
             return result;

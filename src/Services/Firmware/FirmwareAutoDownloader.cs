@@ -133,7 +133,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                         }
                     }
 
-                    foreach (var file in Directory.GetFiles(deviceConfigDirectory).Where(file => file.EndsWith(".zip")).Select(file => file))
+                    foreach (var file in Directory.GetFiles(deviceConfigDirectory).Where(file => file.EndsWith(".zip")))
                     {
                         var fileInfo = new FileInfo(file);
                         fileInfo.Delete();

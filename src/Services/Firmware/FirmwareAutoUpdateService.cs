@@ -158,7 +158,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
             {
                 return device.DeviceName.Split(' ').Last().Trim(')');
             }
-            return $"0.1";
+            return "0.1";
         }
 
         private static string GeDeviceModification(string fullDeviceName)

@@ -33,7 +33,7 @@ namespace CommonFileConfigurationCommunication.Services.HartProtocol
             {
                 var settings = (SerialPortDeviceCommunicationSettings)_loader.CommunicationSettings;
                 var comCommunication = CommunicationPool.GetSerialPortConnection(
-                    ((_loader.CommunicationSettings as SerialPortDeviceCommunicationSettings))?.SerialPort,
+                    settings.SerialPort,
                     settings.BaudRate, settings.Parity,
                     settings.DataBits, settings.StopBits, true);
 

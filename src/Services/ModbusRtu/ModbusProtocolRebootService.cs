@@ -31,8 +31,7 @@ namespace CommonFileConfigurationCommunication.Services.ModbusRtu
                 var parameter = _parameters.FirstOrDefault() ?? throw new InvalidOperationException();
                 var value =
                     parameter.Attributes.FirstOrDefault(attribute => attribute.Name == Resources.DefaultValue)?.Value;
-                var parameterValue = value;
-                parameter.Value = parameterValue;
+                parameter.Value = value;
                 var readResult = await deviceCommunication.WriteParameters(new[] { parameter });
                 if (readResult.Status != ReadWriteStatus.Success)
                 {
