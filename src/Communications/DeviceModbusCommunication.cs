@@ -183,36 +183,36 @@ namespace CommonFileConfigurationCommunication.Communications
         var parametersList = parameters.ToList();
         foreach (var parameter in parametersList)
         {
-          var mxParameterCom = (ModbusParameterCommunication)parameter.CommunicationParameters;
+          var parameterCom = (ModbusParameterCommunication)parameter.CommunicationParameters;
           try
           {
-            await mxParameterCom.WriteData(master, slaveAddress, parameter.Value);
+            await parameterCom.WriteData(master, slaveAddress, parameter.Value);
             parameter.IsChanged = false;
             sucessful.Add(parameter);
           }
           catch (InvalidOperationException ex)
           {
-            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, mxParameterCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, parameterCom.ToString());
             failed = failed.Union(parametersList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
           catch (IOException ex)
           {
-            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, mxParameterCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, parameterCom.ToString());
             failed = failed.Union(parametersList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteParamsDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
           catch (TimeoutException ex)
           {
-            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, mxParameterCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, parameter.Name, ex, parameterCom.ToString());
             failed.Add(parameter);
             message = string.Format(Resources.WriteParamsTimeoutError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
           }
           catch (Exception e)
           {
-            JalmenexLogging.LogErrorException(type, method, parameter.Name, e, mxParameterCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, parameter.Name, e, parameterCom.ToString());
             failed.Add(parameter);
             if (string.IsNullOrWhiteSpace(message))
             {
@@ -329,23 +329,23 @@ namespace CommonFileConfigurationCommunication.Communications
         var attributesList = attributes.ToList();
         foreach (var attribute in attributesList)
         {
-          var mxAttributeCom = (ModbusAttributeCommunication)attribute.CommunicationParameters;
+          var attributeCom = (ModbusAttributeCommunication)attribute.CommunicationParameters;
           try
           {
-            await mxAttributeCom.WriteData(master, slaveAddress, attribute.Value);
+            await attributeCom.WriteData(master, slaveAddress, attribute.Value);
             attribute.IsChanged = false;
             sucessful.Add(attribute);
           }
           catch (InvalidOperationException ex)
           {
-            JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, mxAttributeCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, attributeCom.ToString());
             failed = failed.Union(attributesList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет
           }
           catch (IOException ex)
           {
-            JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, mxAttributeCom.ToString());
+            JalmenexLogging.LogErrorException(type, method, attribute.Name, ex, attributeCom.ToString());
             failed = failed.Union(attributesList.Except(sucessful)).ToList();
             message = string.Format(Resources.WriteAttributesDisconnectError, Jalmenex.Configurer.Brand.Properties.Resources.AppTitleMessage);
             break; // Делать запись через раз - смысла нет

@@ -60,9 +60,9 @@ namespace CommonFileConfigurationCommunication.Communications
                 communication.Version, communication.OnlineImage, communication.OfflineImage,
                 communication.AdditionalInfo, communication.AvailableServices)
         {
-            foreach (var loader in communication.AvailableServices.Values.OfType<ICommunicationRequiredService>())
+            foreach (var service in communication.AvailableServices.Values.OfType<ICommunicationRequiredService>())
             {
-                loader.Loader.CommunicationSettings = settings;
+                service.Loader.CommunicationSettings = settings;
             }
             _baudRate = settings.BaudRate;
             _parity = settings.Parity;

@@ -16,7 +16,7 @@ namespace CommonFileConfigurationCommunication.Factories
 {
     internal static class AttributeFactory
     {
-        internal static IEnumerable<Attribute> CreateAttrubutes(ElementType type, object defaultValue, string suffix, IValidator validator)
+        internal static IEnumerable<Attribute> CreateAttributes(ElementType type, object defaultValue, string suffix, IValidator validator)
         {
             var attributes = new List<Attribute>();
             var numVal = validator as BaseNumericValidator;
@@ -36,7 +36,7 @@ namespace CommonFileConfigurationCommunication.Factories
             return attributes;
         }
 
-        internal static IEnumerable<Attribute> CreateAttrubutes(ElementType type, object defaultValue, string suffix,
+        internal static IEnumerable<Attribute> CreateAttributes(ElementType type, object defaultValue, string suffix,
             IValidator validator, IReadOnlyList<NodeAttribute> extraAtts)
         {
             var attributes = new List<Attribute>();

@@ -62,14 +62,14 @@ namespace CommonFileConfigurationCommunication.Factories
 
             var options = OptionsFactory.CreateOptions(configParameter.Options);
             var configParameterAttributes = configParameter.Attributes;
-            var attrubutes = AttributeFactory.CreateAttrubutes(type, value,
+            var attributes = AttributeFactory.CreateAttributes(type, value,
                 configParameter.Suffix, validator, configParameterAttributes);
             var parameter = new Configurer.CommonObjects.ConfigurationClasses.Parameter(
                 configParameter.Name.TrimEnd(new char[1]),
                 "",
                 new int[0],
                 accessRights,
-                type, attrubutes, options,
+                type, attributes, options,
                 parametersCommunication, value, parent, validator,
                 desiredView, configParameter.Suffix,
                 configParameter.IsOperative,

@@ -99,7 +99,7 @@ namespace CommonFileConfigurationCommunication.Factories
             return result;
         }
 
-        private static (string serviceName, IDeviceService services)
+        private static (string serviceName, IDeviceService service)
             ConvertServices(Jalmenex.CommonConfiguration.Services.BaseService service, IDeviceCommunicationSettings settings)
         {
             switch (service)

@@ -96,7 +96,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
 
                 string packageLocalFirmware =
                     Directory.GetFiles(firmwareDir)
-                    .FirstOrDefault(file => file.Contains(GeDeviceModification(device.DeviceName)));
+                    .FirstOrDefault(file => file.Contains(GetDeviceModification(device.DeviceName)));
 
                 string packageConfigFile =
                 Directory.GetFiles(deviceConfigDirectory)
@@ -161,7 +161,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
             return "0.1";
         }
 
-        private static string GeDeviceModification(string fullDeviceName)
+        private static string GetDeviceModification(string fullDeviceName)
         {
             return $"{fullDeviceName.Split(' ').FirstOrDefault()?.Split('-').Last()}";
         }

@@ -61,16 +61,16 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
         internal FirmwareContentUpdateLocal(string firmwareInfoFileName)
         {
             _firmwareInfoFileName = firmwareInfoFileName;
-            LazyInialize();
+            LazyInitialize();
         }
 
         [System.Runtime.Serialization.OnDeserialized]
         private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
         {
-            LazyInialize();
+            LazyInitialize();
         }
 
-        private void LazyInialize()
+        private void LazyInitialize()
         {
             _firmwaresDict = new Lazy<Dictionary<string, List<IFirmwareContent>>>(() =>
             {
@@ -103,7 +103,7 @@ namespace CommonFileConfigurationCommunication.Services.Firmware
                 }
                 catch (Exception e)
                 {
-                    JalmenexLogging.LogErrorException(typeof(FirmwareContentUpdateLocal), nameof(LazyInialize), _firmwareInfoFileName, e);
+                    JalmenexLogging.LogErrorException(typeof(FirmwareContentUpdateLocal), nameof(LazyInitialize), _firmwareInfoFileName, e);
 
                     return new Dictionary<string, List<IFirmwareContent>>();
                 }

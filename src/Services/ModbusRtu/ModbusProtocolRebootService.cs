@@ -32,8 +32,8 @@ namespace CommonFileConfigurationCommunication.Services.ModbusRtu
                 var value =
                     parameter.Attributes.FirstOrDefault(attribute => attribute.Name == Resources.DefaultValue)?.Value;
                 parameter.Value = value;
-                var readResult = await deviceCommunication.WriteParameters(new[] { parameter });
-                if (readResult.Status != ReadWriteStatus.Success)
+                var writeResult = await deviceCommunication.WriteParameters(new[] { parameter });
+                if (writeResult.Status != ReadWriteStatus.Success)
                 {
                     throw new CommunicationException();
                 }
